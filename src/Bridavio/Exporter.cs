@@ -1,7 +1,6 @@
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.Render.ChangeQueue;
 using System;
 using System.IO;
 using System.Collections.Generic;

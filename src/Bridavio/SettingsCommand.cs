@@ -3,7 +3,6 @@ using Rhino.Commands;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.PlugIns;
-using Rhino.Render.ChangeQueue;
 using System;
 
 namespace Bridavio.Publish.Rhino3d

@@ -1,5 +1,4 @@
 using Rhino;
-using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Render;
