@@ -414,7 +414,8 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
             for (int i = objs.Count - 1; i >= 0; i--)
             {
-                if (objs[i] is ComparableInstanceReference instance)
+                // nested placements come with their top-level one, and non-TRS ones were exploded when instancing
+                if (objs[i] is ComparableInstanceReference instance && !instance.InstanceDefinitionOwnerId.HasValue && Conversion.IsTRS(instance.InstanceTransform))
                 {
                     instance.InstanceObject.Explode(true, out var exploded, out var attribs, out var transforms);
                     for (int j = 0; j < exploded.Length; j++)
