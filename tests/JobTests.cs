@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.DocObjects;
@@ -64,7 +65,7 @@ namespace Bridavio.Publish.Rhino3d.Tests
         }
 
         [Fact]
-        public void BridavioServesTheModelAndLaunchesTheViewerWithItsAddressNameSunAndMarkers()
+        public async Task BridavioServesTheModelAndLaunchesTheViewerWithItsAddressNameSunAndMarkers()
         {
             var output = Host.Open(Host.House, new { ServeAddress = "http://localhost/viewer", ServePort = 9231, ServeTimeout = 5000 });
             Assert.True(RhinoApp.RunScript("BridavioMarker", true));
@@ -73,9 +74,9 @@ namespace Bridavio.Publish.Rhino3d.Tests
 
             using (var client = new HttpClient())
             {
-                var response = client.GetAsync("http://localhost:9231/").Result;
+                var response = await client.GetAsync("http://localhost:9231/");
                 Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-                Assert.Equal(File.ReadAllBytes(Host.Served), response.Content.ReadAsByteArrayAsync().Result);
+                Assert.Equal(File.ReadAllBytes(Host.Served), await response.Content.ReadAsByteArrayAsync());
             }
 
             var launch = output.ToString().Split('\n').Single(x => x.StartsWith("Launching ")).Trim();

@@ -110,7 +110,6 @@ namespace Rhino.DocObjects
         internal readonly List<RhinoObject> Objects = new List<RhinoObject>();
 
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; internal set; }
 
         public RhinoObject[] GetObjects() => Objects.ToArray();
     }

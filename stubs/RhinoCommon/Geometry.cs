@@ -24,7 +24,6 @@ namespace Rhino.Geometry
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Point3d p && p == this;
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public struct Vector3d

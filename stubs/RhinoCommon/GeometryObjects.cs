@@ -22,7 +22,6 @@ namespace Rhino.Geometry
 
     public struct MeshFace
     {
-        public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
 
         public int A, B, C, D;

@@ -79,7 +79,7 @@ namespace Rhino
             var blocks = new Dictionary<string, InstanceDefinition>();
             foreach (var b in model.Blocks)
             {
-                blocks[b.Name] = new InstanceDefinition { Name = b.Name };
+                blocks[b.Name] = new InstanceDefinition();
                 blocks[b.Name].Objects.AddRange(b.Objects.Select(o => ToObject(o, doc, blocks)));
             }
             doc.Objects.Items.AddRange(model.Objects.Select(o => ToObject(o, doc, blocks)));
