@@ -30,7 +30,7 @@ namespace Bridavio.Publish.Rhino3d.Tests
         internal static void Init()
         {
             // settings.json goes to a folder of the tests; the launched URL goes to a browser that does nothing
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
             Environment.SetEnvironmentVariable("BROWSER", "true");
         }
 
