@@ -75,11 +75,11 @@ namespace Rhino.Geometry
             Vertices.Mesh = this;
         }
 
-        public MeshVertexList Vertices { get; private set; } = new MeshVertexList();
-        public MeshFaceList Faces { get; private set; } = new MeshFaceList();
-        public MeshVertexNormalList Normals { get; private set; } = new MeshVertexNormalList();
-        public MeshVertexColorList VertexColors { get; private set; } = new MeshVertexColorList();
-        public MeshTextureCoordinateList TextureCoordinates { get; private set; } = new MeshTextureCoordinateList();
+        public MeshVertexList Vertices { get; } = new MeshVertexList();
+        public MeshFaceList Faces { get; } = new MeshFaceList();
+        public MeshVertexNormalList Normals { get; } = new MeshVertexNormalList();
+        public MeshVertexColorList VertexColors { get; } = new MeshVertexColorList();
+        public MeshTextureCoordinateList TextureCoordinates { get; } = new MeshTextureCoordinateList();
 
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => new[] { brep.RenderMesh.DuplicateMesh() };
         public static Mesh CreateFromSurface(Surface surface, MeshingParameters parameters) => surface.RenderMesh.DuplicateMesh();

@@ -5,6 +5,7 @@ using Rhino.Geometry;
 using Rhino.Render;
 using SkiaSharp;
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -28,11 +29,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             return new Transform { M00 = scale, M12 = scale, M21 = -scale, M33 = 1 };
         }
 
-        public static float[] GetVertices(Polyline polyline) => polyline.SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
+        public static float[] GetVertices(Polyline polyline) => Flatten(polyline);
 
         public static float[] GetVertices(Mesh mesh) => mesh.Vertices.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
 
-        public static float[] GetVertices(PointCloud pointCloud) => pointCloud.GetPoints().SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
+        public static float[] GetVertices(PointCloud pointCloud) => Flatten(pointCloud.GetPoints());
+
+        static float[] Flatten(IEnumerable<Point3d> points) => points.SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
 
         /// <summary>
         /// Triangles; a quad (A, B, C, D) becomes (A, B, C) and (A, C, D).
