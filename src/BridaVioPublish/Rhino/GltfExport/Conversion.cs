@@ -69,7 +69,8 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             var axes = Axes(t);
             const double tolerance = 1e-9;
             if (axes.Any(a => a.Length < tolerance)) return false;
-            return Math.Abs(Unit(axes[0]) * Unit(axes[1])) < tolerance && Math.Abs(Unit(axes[1]) * Unit(axes[2])) < tolerance && Math.Abs(Unit(axes[2]) * Unit(axes[0])) < tolerance;
+            var u = axes.Select(Unit).ToArray();
+            return Math.Abs(u[0] * u[1]) < tolerance && Math.Abs(u[1] * u[2]) < tolerance && Math.Abs(u[2] * u[0]) < tolerance;
         }
 
         static Vector3d[] Axes(Transform t) => new[] { new Vector3d(t.M00, t.M10, t.M20), new Vector3d(t.M01, t.M11, t.M21), new Vector3d(t.M02, t.M12, t.M22) };
