@@ -35,6 +35,13 @@ namespace Bridavio.Publish.Rhino3d.Tests
             gltf = Host.SaveAs("exploded.gltf", out _);
             Assert.DoesNotContain(gltf["nodes"], x => x["rotation"] != null || x["translation"] != null);
             Assert.Equal(16, Host.Children(gltf, Host.Node(gltf, "Furniture")).Sum(x => (int)Host.Accessor(gltf, x, "POSITION")["count"]));
+
+            // exploded pieces coloured by their parent take the colour of the placement
+            Host.Open(@"{ ""layers"": [ { ""name"": ""L"" } ], ""blocks"": [ { ""name"": ""Mark"", ""objects"": [
+                { ""type"": ""curve"", ""layer"": ""L"", ""color"": [0,255,0], ""colorFromParent"": true, ""points"": [[0,0,0],[1,0,0]] } ] } ],
+                ""objects"": [ { ""type"": ""block"", ""layer"": ""L"", ""name"": ""Mark"", ""color"": [255,0,0], ""transform"": [1,0.5,0,0, 0,1,0,0, 0,0,1,0, 0,0,0,1] } ] }");
+            gltf = Host.SaveAs("parent.gltf", out _);
+            Assert.Equal(new[] { 1f, 0f, 0f, 1f }, Floats(gltf["materials"].Single()["pbrMetallicRoughness"]["baseColorFactor"]));
         }
 
         [Fact]
@@ -55,6 +62,12 @@ namespace Bridavio.Publish.Rhino3d.Tests
             gltf = Host.SaveAs("nested-exploded.gltf", out _);
             var position = Host.Accessor(gltf, Host.Children(gltf, Host.Node(gltf, "L")).Single(), "POSITION");
             Assert.Equal((8, 11f, 14f), ((int)position["count"], (float)position["min"][0], (float)position["max"][0]));
+
+            // a sheared placement inside a placed block is written once, as the block's own geometry
+            Host.Open(model.Replace(@"[1,0,0,3, 0,1,0,0,", @"[1,0.5,0,3, 0,1,0,0,"));
+            gltf = Host.SaveAs("nested-sheared.gltf", out _);
+            Assert.Equal(new[] { 4, 4 }, gltf["meshes"].Select(x => (int)gltf["accessors"][(int)x["primitives"][0]["attributes"]["POSITION"]]["count"]));
+            Assert.All(Host.Children(gltf, Host.Node(gltf, "L")), x => Assert.NotNull(x["translation"]));
         }
 
         [Fact]
@@ -104,8 +117,9 @@ namespace Bridavio.Publish.Rhino3d.Tests
                 solid.Erase(SKColors.Red);
                 File.WriteAllBytes(Path.Combine(Host.Folder, "solid.png"), solid.Encode(SKEncodedImageFormat.Png, 100).ToArray());
             }
-            var model = $@"{{ ""materials"": [ {{ ""name"": ""Clear"", ""texture"": ""clear.png"" }}, {{ ""name"": ""Solid"", ""texture"": ""solid.png"" }} ],
-                ""layers"": [ {{ ""name"": ""L"" }} ], ""objects"": [ {Mesh("L", 0, @", ""material"": 0")}, {Mesh("L", 1, @", ""material"": 1")} ] }}";
+            var model = $@"{{ ""materials"": [ {{ ""name"": ""Clear"", ""texture"": ""clear.png"" }}, {{ ""name"": ""Solid"", ""texture"": ""solid.png"" }},
+                {{ ""name"": ""Gone"", ""color"": [255,0,0], ""texture"": ""missing.png"" }} ], ""layers"": [ {{ ""name"": ""L"" }} ],
+                ""objects"": [ {Mesh("L", 0, @", ""material"": 0")}, {Mesh("L", 1, @", ""material"": 1")}, {Mesh("L", 2, @", ""material"": 2")} ] }}";
 
             foreach (var (powerOfTwo, height) in new[] { (true, 64), (false, 85) })
             {
@@ -115,6 +129,9 @@ namespace Bridavio.Publish.Rhino3d.Tests
                 Assert.Equal("BLEND", (string)gltf["materials"].Single(x => (string)x["name"] == "Clear")["alphaMode"]);
                 using var image = SKBitmap.Decode(Host.View(gltf, bin, (int)gltf["images"][1]["bufferView"]));
                 Assert.Equal((128, height), (image.Width, image.Height));
+                // an image that can't be read gives no texture, and the material keeps its colour
+                var gone = gltf["materials"].Single(x => (string)x["name"] == "Gone")["pbrMetallicRoughness"];
+                Assert.Equal(((JToken)null, 1f, 0f), (gone["baseColorTexture"], (float)gone["baseColorFactor"][0], (float)gone["baseColorFactor"][1]));
             }
         }
 

@@ -233,13 +233,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 case Rhino.DocObjects.MeshObject:
                 case Rhino.DocObjects.ExtrusionObject:
                 case Rhino.DocObjects.SubDObject:
-                    return new ComparableMesh(obj, obj.Attributes, scenes.ToArray()) { Transform = transform };
+                    return new ComparableMesh(obj, attributes, scenes.ToArray()) { Transform = transform };
                 case Rhino.DocObjects.PointCloudObject pcd:
-                    return new ComparablePointCloud(pcd, obj.Attributes, scenes.ToArray()) { Transform = transform };
+                    return new ComparablePointCloud(pcd, attributes, scenes.ToArray()) { Transform = transform };
                 case Rhino.DocObjects.CurveObject curve:
-                    return new ComparablePolyline(curve, obj.Attributes, scenes.ToArray()) { Transform = transform };
+                    return new ComparablePolyline(curve, attributes, scenes.ToArray()) { Transform = transform };
                 case Rhino.DocObjects.AnnotationObjectBase annotation:
-                    return new ComparablePolyline(annotation, obj.Attributes, scenes.ToArray()) { Transform = transform };
+                    return new ComparablePolyline(annotation, attributes, scenes.ToArray()) { Transform = transform };
                 default:
                     return null;
             }
@@ -341,6 +341,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                         }
 
                         fullObjList.Remove(instance);
+                        instanceCache[definition.Id].Remove(instance);
                     }
                     else
                     {

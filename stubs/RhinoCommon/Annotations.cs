@@ -25,6 +25,7 @@ namespace Rhino.DocObjects
 
     public class ViewportInfo
     {
+        public ViewportInfo() { }
         public ViewportInfo(Rhino.Display.RhinoViewport rhinoViewport) { }
     }
 }

@@ -85,22 +85,32 @@ namespace Rhino.DocObjects
         public InstanceDefinition InstanceDefinition { get; internal set; }
         public Transform InstanceXform { get; internal set; }
 
-        /// <summary>The definition's objects, nested blocks expanded when asked, each with its composed transform.</summary>
+        /// <summary>
+        /// The definition's objects, nested blocks expanded when asked, each with its composed transform
+        /// and its attributes, a colour from the parent being that of the placement it comes from.
+        /// </summary>
         public void Explode(bool explodeNestedInstances, out RhinoObject[] pieces, out ObjectAttributes[] pieceAttributes, out Transform[] pieceTransforms)
         {
-            var found = new List<(RhinoObject, Transform)>();
-            Collect(this, InstanceXform, explodeNestedInstances, found);
+            var found = new List<(RhinoObject, ObjectAttributes, Transform)>();
+            Collect(this, Attributes, InstanceXform, explodeNestedInstances, found);
             pieces = found.Select(x => x.Item1).ToArray();
-            pieceAttributes = pieces.Select(x => x.Attributes).ToArray();
-            pieceTransforms = found.Select(x => x.Item2).ToArray();
+            pieceAttributes = found.Select(x => x.Item2).ToArray();
+            pieceTransforms = found.Select(x => x.Item3).ToArray();
         }
 
-        static void Collect(InstanceObject instance, Transform xform, bool nested, List<(RhinoObject, Transform)> found)
+        static void Collect(InstanceObject instance, ObjectAttributes parent, Transform xform, bool nested, List<(RhinoObject, ObjectAttributes, Transform)> found)
         {
             foreach (var obj in instance.InstanceDefinition.GetObjects())
             {
-                if (nested && obj is InstanceObject inner) Collect(inner, xform * inner.InstanceXform, nested, found);
-                else found.Add((obj, xform));
+                var attributes = obj.Attributes;
+                if (attributes.ColorSource == ObjectColorSource.ColorFromParent)
+                {
+                    attributes = attributes.Clone();
+                    attributes.ColorSource = ObjectColorSource.ColorFromObject;
+                    attributes.ObjectColor = parent.ColorSource == ObjectColorSource.ColorFromLayer ? instance.Document.Layers[parent.LayerIndex].Color : parent.ObjectColor;
+                }
+                if (nested && obj is InstanceObject inner) Collect(inner, attributes, xform * inner.InstanceXform, nested, found);
+                else found.Add((obj, attributes, xform));
             }
         }
     }
@@ -131,6 +141,8 @@ namespace Rhino.DocObjects
         }
 
         public string GetUserString(string key) => userStrings.TryGetValue(key, out var value) ? value : null;
+
+        internal ObjectAttributes Clone() => (ObjectAttributes)MemberwiseClone();
     }
 
     public class ObjectEnumeratorSettings

@@ -35,7 +35,7 @@ namespace Rhino
             public string Type, Layer, Text, Name;
             public int[] Color;
             public int? Material;
-            public bool Selected, Hidden;
+            public bool Selected, Hidden, ColorFromParent;
             public double? Height;
             public Dictionary<string, string> UserStrings = new Dictionary<string, string>();
             public double[][] Vertices, Normals, Uvs, Points;
@@ -132,6 +132,7 @@ namespace Rhino
             attributes.LayerIndex = o.Layer == null ? 0 : doc.Layers.FindByFullPath(o.Layer, -1);
             if (attributes.LayerIndex < 0) throw new InvalidDataException("Unknown layer: " + o.Layer);
             if (o.Color != null) (attributes.ColorSource, attributes.ObjectColor) = (ObjectColorSource.ColorFromObject, ToColor(o.Color));
+            if (o.ColorFromParent) attributes.ColorSource = ObjectColorSource.ColorFromParent;
             if (o.Material != null) (attributes.MaterialSource, attributes.MaterialIndex) = (ObjectMaterialSource.MaterialFromObject, o.Material.Value);
             foreach (var kv in o.UserStrings) attributes.SetUserString(kv.Key, kv.Value);
             return obj;

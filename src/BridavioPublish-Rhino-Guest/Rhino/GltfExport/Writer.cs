@@ -416,6 +416,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 if (!textureMap.TryGetValue(tex.Id, out var textureData))
                 {
                     var simTex = tex.SimulatedTexture(RenderTexture.TextureGeneration.Disallow);
+                    textureData.GltfIndex = -1; // no image: the material keeps its colour
                     if (Conversion.EncodeImage(simTex.Filename, settings.MaxImageDimension, settings.ForcePowerOfTwoImages, out var format, out var data, settings.JpgQuality))
                     {
                         var mime = (format == Conversion.TextureFormat.Png) ? Gltf.Net.Schema.Image.ImageMimeType.PNG : Gltf.Net.Schema.Image.ImageMimeType.JPEG;
@@ -430,23 +431,26 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                     textureMap.Add(tex.Id, textureData);
                 }
 
-                if (textureData.HasTransparency)
+                if (textureData.GltfIndex >= 0)
                 {
-                    gltfMat.AlphaMode = Material.MaterialAlphaMode.BLEND;
-                }
+                    if (textureData.HasTransparency)
+                    {
+                        gltfMat.AlphaMode = Material.MaterialAlphaMode.BLEND;
+                    }
 
-                Dictionary<string, Unknown> extensions = null;
-                var transform = Conversion.GetTextureTransform(tex);
-                if (transform != null)
-                {
-                    writer.AddExtensionUsed("KHR_texture_transform");
-                    extensions = new Dictionary<string, Unknown>() { { "KHR_texture_transform", Unknown.FromObject(transform) } };
-                }
+                    Dictionary<string, Unknown> extensions = null;
+                    var transform = Conversion.GetTextureTransform(tex);
+                    if (transform != null)
+                    {
+                        writer.AddExtensionUsed("KHR_texture_transform");
+                        extensions = new Dictionary<string, Unknown>() { { "KHR_texture_transform", Unknown.FromObject(transform) } };
+                    }
 
-                pbrMat.BaseColorTexture = new Material.TextureInfo() { Index = textureData.GltfIndex, Extensions = extensions };
-                // If we're using a texture, the base has to be white to produce correct results
-                pbrMat.BaseColorFactor = new Vec4(1f, 1f, 1f, pbrMat.BaseColorFactor.w);
-                hasTexture = true;
+                    pbrMat.BaseColorTexture = new Material.TextureInfo() { Index = textureData.GltfIndex, Extensions = extensions };
+                    // If we're using a texture, the base has to be white to produce correct results
+                    pbrMat.BaseColorFactor = new Vec4(1f, 1f, 1f, pbrMat.BaseColorFactor.w);
+                    hasTexture = true;
+                }
             }
 
             var materialIndex = writer.AddMaterial(gltfMat);

@@ -137,7 +137,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
 
             switch (annotationObj.Geometry) {
                 case Dimension dimension:
-                    return GetPolylinesFromDimension(dimension, settings, unitScale);
+                    return GetPolylinesFromDimension(dimension, settings, unitScale, annotationObj.Document);
                 case Leader leader:
                     return GetPolylinesFromLeader(leader, settings, unitScale);
                 case TextEntity textEntity:
@@ -214,7 +214,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
             return polylines;
         }
 
-        private static List<Polyline> GetPolylinesFromDimension(Dimension dimension, Settings settings, double unitScale) {
+        private static List<Polyline> GetPolylinesFromDimension(Dimension dimension, Settings settings, double unitScale, RhinoDoc doc) {
             var textEntity = GetTextEntityFromAnnotation(dimension);
 
             List<Polyline> dimPolys = new List<Polyline>();
@@ -298,7 +298,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
                     }
             }
 
-            var dTransform = dimension.GetTextTransform(new ViewportInfo(RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport), textEntity.DimensionStyle, 1, false) * Transform.Translation(new Vector3d(x, y, 0));
+            var dTransform = dimension.GetTextTransform(doc.Views.ActiveView is Rhino.Display.RhinoView view ? new ViewportInfo(view.ActiveViewport) : new ViewportInfo(), textEntity.DimensionStyle, 1, false) * Transform.Translation(new Vector3d(x, y, 0));
             textEntity.Transform(dTransform);
             dimPolys.AddRange(GetPolylinesFromTextEntity(textEntity, settings, unitScale));
             return dimPolys;
