@@ -24,9 +24,9 @@ namespace Bridavio.Publish.Rhino3d
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             bool originalCurrentLayer = false; 
-            int depth = -1;
-            if (!Dialogs.ShowSelectLayerDialog(ref depth, "Select Sequence Root", false, false, ref originalCurrentLayer)) return Result.Cancel;
-            var rootLayer = doc.Layers[depth];
+            int layerIndex = -1;
+            if (!Dialogs.ShowSelectLayerDialog(ref layerIndex, "Select Sequence Root", false, false, ref originalCurrentLayer)) return Result.Cancel;
+            var rootLayer = doc.Layers[layerIndex];
             if (!rootLayer.IsVisible) {
                 RhinoApp.WriteLine("Root layer is not enabled");
                 return Result.Failure;

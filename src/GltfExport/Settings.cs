@@ -8,7 +8,7 @@ using System.Linq;
 namespace Bridavio.Publish.Rhino3d.GltfExport
 {
     /// <summary>
-    /// Represents load/save options for Rhino models exported to the .ogltf format.
+    /// Represents load/save options for Rhino models exported to the glTF format.
     /// </summary>
     [Serializable]
     public class Settings

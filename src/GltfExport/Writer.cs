@@ -63,10 +63,10 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
         private void WriteSceneAndLayers()
         {
-            var gltScenes = new Dictionary<string, int>();
+            var gltfScenes = new Dictionary<string, int>();
             foreach (var sc in scenes)
             {
-                gltScenes[sc] = writer.AddScene(sc);
+                gltfScenes[sc] = writer.AddScene(sc);
             }
 
             var sceneLayers = new Dictionary<string, HashSet<int>>();
@@ -109,7 +109,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 {
                     if (lay.ParentLayerId == Guid.Empty)
                     {
-                        gltfLayerIndices[new SceneLayer(sceneAndLayers.Key, lay.Index)] = writer.AddNodeToScene(gltScenes[sceneAndLayers.Key], lay.Name);
+                        gltfLayerIndices[new SceneLayer(sceneAndLayers.Key, lay.Index)] = writer.AddNodeToScene(gltfScenes[sceneAndLayers.Key], lay.Name);
                     }
                     else
                     {
@@ -210,13 +210,13 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
             foreach (var poly in geometry)
             {
-                var ii = vertices.Count / 3;
+                var firstVertex = vertices.Count / 3;
                 var v = Conversion.GetVertices(poly);
                 vertices.AddRange(v);
                 for (var j = 0; j < (v.Length - 3) / 3; j++)
                 {
-                    indices.Add(ii + j);
-                    indices.Add(ii + j + 1);
+                    indices.Add(firstVertex + j);
+                    indices.Add(firstVertex + j + 1);
                 }
             }
 
@@ -228,7 +228,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
             var geo = mesh.Geometry;
             geo.Transform(transform);
 
-            var matIndex = WriteMaterial(mesh.RenderMaterial);
+            var materialData = WriteMaterial(mesh.RenderMaterial);
 
             if (settings.DracoCompression < 0 ||
                 geo.Vertices.Count < settings.MinVerticesForDraco)
@@ -236,20 +236,20 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                 return writer.AddMesh(
                     indices: Conversion.GetIndices(geo),
                     vertices: Conversion.GetVertices(geo),
-                    materialIndex: matIndex.GltfIndex,
+                    materialIndex: materialData.GltfIndex,
                     normals: settings.Normals ? Conversion.GetNormals(geo) : null,
                     colors: settings.VertexColors ? Conversion.GetVertexColors(geo) : null,
-                    uvs: settings.TextureCoordinates && matIndex.HasTexture ? Conversion.GetTextureCoordinates(geo) : null);
+                    uvs: settings.TextureCoordinates && materialData.HasTexture ? Conversion.GetTextureCoordinates(geo) : null);
             }
 
             var quantization = 10 - settings.DracoCompression;
             return writer.AddDracoMesh(
                 indices: Conversion.GetIndices(geo),
                 vertices: Conversion.GetVertices(geo),
-                materialIndex: matIndex.GltfIndex,
+                materialIndex: materialData.GltfIndex,
                 normals: settings.Normals ? Conversion.GetNormals(geo) : null,
                 colors: settings.VertexColors ? Conversion.GetVertexColors(geo) : null,
-                uvs: settings.TextureCoordinates && matIndex.HasTexture ? Conversion.GetTextureCoordinates(geo) : null,
+                uvs: settings.TextureCoordinates && materialData.HasTexture ? Conversion.GetTextureCoordinates(geo) : null,
                 vertQuant: quantization,
                 normQuant: quantization,
                 colorQuant: 14, // Just always use 14, gives best compression.
@@ -325,7 +325,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                         var gltfLayer = gltfLayerIndices[new SceneLayer(scene, gltfInstanceReference.LayerIndex)];
                         var plane = Plane.WorldXY;
                         plane.Transform(transform);
-                        var zxy = Quaternion.Rotation(Plane.WorldXY, plane);
+                        var rotation = Quaternion.Rotation(Plane.WorldXY, plane);
 
                         // Create the node with the transform
                         var pos = Conversion.GetPosition(transform);
@@ -334,7 +334,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                         {
                             Mesh = gltfInstanceReference.GltfGeometryIndex,
                             Translation = pos == Point3d.Origin ? null : Conversion.ToVec3(pos, this.transform),
-                            Rotation = zxy.IsScalar ? null : Conversion.ToVec4(zxy),
+                            Rotation = rotation.IsScalar ? null : Conversion.ToVec4(rotation),
                             Scale = scale.X == 1.0 && scale.Y == 1.0 && scale.Z == 1.0 ? null : new Vec3((float)scale.X, (float)scale.Y, (float)scale.Z)
                         });
                     }
