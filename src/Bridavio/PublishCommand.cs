@@ -87,7 +87,6 @@ namespace Bridavio.Publish.Rhino3d
                 }))
             {
                 var escapedUrl = WebUtility.UrlEncode(urlToBrowse ?? "");
-                var rhinoDoc = RhinoDoc.ActiveDoc?.Name;
                 var os = "windows";
 
                 var queryValues = new Dictionary<string, string>

@@ -44,7 +44,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
         /*************************************************************/
 
         public override bool Equals(object obj) {
-            return (obj is ComparableObject<T>) && Equals((ComparableObject<T>)obj);
+            return obj is ComparableObject<T> other && Equals(other);
         }
 
         public bool Equals(ComparableObject<T> other) {
@@ -119,7 +119,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
         /*************************************************************/
 
         public override bool Equals(object obj) {
-            return (obj is ComparableMesh) && Equals((ComparableMesh)obj);
+            return obj is ComparableMesh other && Equals(other);
         }
 
         public bool Equals(ComparableMesh other) {

@@ -37,8 +37,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
                 case ObjectColorSource.ColorFromParent:
                     return attribute.ObjectColor;
                 default:
-                    Color fallbackColor = Color.White;
-                    return fallbackColor;
+                    return Color.White;
             }
         }
 
@@ -120,7 +119,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
             if (curve.TryGetPolyline(out Polyline polyline)) {
                 return polyline;
             }
-            else if ((curve.ToNurbsCurve().ToPolyline(settings.CurveLinearTolerance * scalar, settings.CurveAngleTolerance, settings.CurveMinimumDistance * scalar, 0) as Curve).TryGetPolyline(out Polyline polyline2)) {
+            else if (curve.ToNurbsCurve().ToPolyline(settings.CurveLinearTolerance * scalar, settings.CurveAngleTolerance, settings.CurveMinimumDistance * scalar, 0).TryGetPolyline(out Polyline polyline2)) {
                 return polyline2;
             }
             return null;
@@ -133,7 +132,6 @@ namespace Bridavio.Publish.Rhino3d.GltfExport {
         internal static List<Polyline> ExtractPolylines(AnnotationObjectBase annotationObj, Settings settings) {
 
             double unitScale = RhinoMath.UnitScale(UnitSystem.Meters, annotationObj.Document.ModelUnitSystem);
-            double absoluteTolerance = annotationObj.Document.ModelAbsoluteTolerance;
 
             switch (annotationObj.Geometry) {
                 case Dimension dimension:

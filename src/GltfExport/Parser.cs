@@ -345,8 +345,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
                     }
                     else
                     {
-                        var def2 = instance.InstanceObject.InstanceDefinition;
-                        PrepareInstanceDefinitions(def2, processedDefinitions, fullObjList, full);
+                        PrepareInstanceDefinitions(instance.InstanceObject.InstanceDefinition, processedDefinitions, fullObjList, full);
                     }
                 }
             }

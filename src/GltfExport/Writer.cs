@@ -38,8 +38,7 @@ namespace Bridavio.Publish.Rhino3d.GltfExport
 
         internal static Gltf.Net.Writer CreateGltf(RhinoDoc doc, List<IComparableRhinoObject> objs, List<string> scenes, Settings settings, Transform transform)
         {
-            var main = new Writer(doc, objs, scenes, settings, transform);
-            return main.Process();
+            return new Writer(doc, objs, scenes, settings, transform).Process();
         }
 
         private Writer(RhinoDoc doc, List<IComparableRhinoObject> objects, List<string> scenes, Settings settings, Transform transform)

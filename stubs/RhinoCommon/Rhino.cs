@@ -40,7 +40,6 @@ namespace Rhino
         public LightTable Lights { get; } = new LightTable();
         public MaterialTable Materials { get; } = new MaterialTable();
         public UnitSystem ModelUnitSystem { get; internal set; } = UnitSystem.Millimeters;
-        public double ModelAbsoluteTolerance => 0.001;
 
         /// <summary>Opens a model file of the stand-in (JSON) and makes it the active document.</summary>
         public static RhinoDoc Open(string path) => ActiveDoc = ModelFile.Read(path);
