@@ -14,9 +14,9 @@ using Xunit;
 namespace Bridavio.Publish.Rhino3d.Tests
 {
     /// <summary>
-    /// One test a job of the plug-in, run as Rhino runs it.
+    /// One test for each command and file type of the plug-in, run as Rhino runs it.
     /// </summary>
-    public class JobTests
+    public class PlugInTests
     {
         const string TwoLayers = @"{ ""units"": ""Meters"", ""layers"": [ { ""name"": ""A"" }, { ""name"": ""B"" } ],
             ""objects"": [ { ""type"": ""mesh"", ""layer"": ""A"", ""vertices"": [[0,0,0],[1,0,0],[0,1,0]], ""faces"": [[0,1,2]] },
